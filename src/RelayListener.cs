@@ -304,7 +304,9 @@ namespace AddressFiltering
                 if(udpClient != null) udpClient.Close();
                 foreach(var resource in tracked.ToArray())
                 {
-                    try { resource.Dispose(); }
+                    // An abortive close leaves no TIME_WAIT behind, so the ports can be bound again
+                    // at once.
+                    try { if(resource is TcpClient connection) connection.LingerState = new LingerOption(true, 0); resource.Dispose(); }
                     catch { }
                 }
                 tracked.Clear();
@@ -316,14 +318,14 @@ namespace AddressFiltering
         /// </summary>
         private volatile bool disposed;
         private int activeConnections, udpSequence;
-        public int LocalTcpPort
+        public int LocalTcpPort()
         {
-            get { return ((IPEndPoint)tcpListener.LocalEndpoint).Port; }
+            return ((IPEndPoint)tcpListener.LocalEndpoint).Port;
         }
 
-        public int LocalUdpPort
+        public int LocalUdpPort()
         {
-            get { return udpClient != null ? ((IPEndPoint)udpClient.Client.LocalEndPoint).Port : -1; }
+            return udpClient != null ? ((IPEndPoint)udpClient.Client.LocalEndPoint).Port : -1;
         }
 
         public int ActiveConnections
