@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using App.Text;
+using static AddressFiltering.ConnectivityTests2;
 
 namespace AddressFiltering {
     /// <summary>
@@ -12,12 +13,6 @@ namespace AddressFiltering {
     /// </summary>
     static class ConnectivityTests {
         static readonly IPAddress Local = IPAddress.Loopback;
-        static void Check(bool condition,string message){if(!condition)throw new Exception(message);}
-        static async Task<T> WithTimeout<T>(Task<T> task) {
-            if (await Task.WhenAny(task, Task.Delay(7000)) != task)
-                throw new Exception(StringTable.GetText710());
-            return await task;
-        }
         static async Task TestDiscoveryMode() {
             using (var target = new UdpClient(new IPEndPoint(Local, 0))) {
                 var targetPort = ((IPEndPoint)target.Client.LocalEndPoint).Port;

@@ -12,7 +12,7 @@ using App.Text;
 namespace AddressFiltering {
     static class ConnectivityTests2 {
         static readonly IPAddress Local = IPAddress.Loopback;
-        static void Check(bool condition,string message){if(!condition)throw new Exception(message);}
+        internal static void Check(bool condition,string message){if(!condition)throw new Exception(message);}
         /// <summary>
         /// Binding port 0 lets the system choose a port. The listener is stopped so the relay can
         /// bind that port itself.
@@ -33,7 +33,7 @@ namespace AddressFiltering {
                 return buffer.ToArray();
             }
         }
-        static async Task<T> WithTimeout<T>(Task<T> task) {
+        internal static async Task<T> WithTimeout<T>(Task<T> task) {
             // Seven-second limit for any awaited step. A task that runs past it is not cancelled;
             // it keeps running in the background while the test fails.
             if (await Task.WhenAny(task, Task.Delay(7000)) != task)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using App.Text;
+using static AddressFiltering.ConnectivityTests2;
 
 namespace AddressFiltering
 {
@@ -10,8 +11,6 @@ namespace AddressFiltering
     /// </summary>
     internal static class SelfCheck
     {
-        static void Check(bool condition, string message) { if(!condition) throw new Exception(message); }
-
         static void CheckPackets()
         {
             Check(DiscoveryPacket.TryParseReply(DiscoveryPacket.BuildPortRequest(6811), out var port) && port == 6811, StringTable.GetText782());
