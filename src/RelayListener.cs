@@ -76,9 +76,9 @@ namespace AddressFiltering
         public static RelayListener StartRelay(IPAddress listenAddress, IPAddress targetAddress, IPAddress bindAddress, int tcpPort, int udpPort, int targetTcpPort, int targetUdpPort, Func<IPAddress, bool> acceptPeer, Action<string> log, ViewMode viewMode = ViewMode.Passthrough)
         {
             var relay = new RelayListener(listenAddress, targetAddress, bindAddress, tcpPort, udpPort, targetTcpPort, targetUdpPort, acceptPeer, log) { mode = viewMode };
-            relay.Log(StringTable.GetString367()+ relay.udpClient.Client.LocalEndPoint + StringTable.GetString368()+ targetAddress + StringTable.GetString369()+ targetUdpPort + StringTable.GetString370()+ viewMode + StringTable.GetString371());
+            if(relay.udpClient != null) relay.Log(StringTable.GetString367()+ relay.udpClient.Client.LocalEndPoint + StringTable.GetString368()+ targetAddress + StringTable.GetString369()+ targetUdpPort + StringTable.GetString370()+ viewMode + StringTable.GetString371());
             relay.RunAcceptLoop();
-            relay.RunUdpLoop();
+            if(relay.udpClient != null) relay.RunUdpLoop();
             return relay;
         }
         // TCP-only relay: no UDP socket is bound, so only the accept loop runs.

@@ -49,6 +49,13 @@ namespace AddressFiltering.Tests
         }
 
         [Fact]
+        public void RelayWithoutUdpPortStartsOnTcpAlone()
+        {
+            using (var relay = RelayListener.StartRelay(IPAddress.Loopback, IPAddress.Loopback, IPAddress.Loopback, 0, -1, 9, 9, a => true, null))
+                Assert.Equal(-1, relay.LocalUdpPort());
+        }
+
+        [Fact]
         public void SocketErrorsAreDescribedByKind()
         {
             var message = NetworkReport.DescribeSocketError(new SocketException((int)SocketError.AddressAlreadyInUse), "TCP", IPAddress.Loopback, 6801);
