@@ -20,7 +20,7 @@ CultureInfo.DefaultThreadCurrentUICulture = gstLocal;
 if(args.Contains(StringTable.GetString1())){return ScreenshotForm.ig();}
 if(args.Contains(StringTable.GetString2())){return ScreenshotForm.ix();}
 if(args.Contains(StringTable.GetString3())){return LoopbackChecks.RunAndReport();}
-if(args.Contains(StringTable.GetString4())){return ConnectivityTests2.RunSelfTest();}
+if(args.Contains(StringTable.GetString4())){return ConnectivityTests.RunSelfTest();}
 if(args.Contains(StringTable.GetString5())){return SelfCheck.RunSelfCheck();}
 try{
 // When this returns true another process carries on, so this one exits with 0.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using App.Text;
-using static AddressFiltering.ConnectivityTests2;
+using static AddressFiltering.ConnectivityTests;
 
 namespace AddressFiltering
 {
