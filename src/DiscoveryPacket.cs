@@ -20,16 +20,16 @@ namespace AddressFiltering
 
 		private static byte[] BuildHeader(byte command, int value)
 		{
-			byte[] array = new byte[12];
+			byte[] header = new byte[12];
 			// Magic must hold at least 8 bytes, or Array.Copy throws here.
-			Array.Copy(Magic, array, 8);
-			array[8] = 1;
-			array[9] = command;
+			Array.Copy(Magic, header, 8);
+			header[8] = 1;
+			header[9] = command;
 			// The value is stored big-endian and only its low 16 bits are kept. For example, 6801
 			// becomes 0x1A 0x91.
-			array[10] = (byte)(value >> 8);
-			array[11] = (byte)value;
-			return array;
+			header[10] = (byte)(value >> 8);
+			header[11] = (byte)value;
+			return header;
 		}
 
 		public static byte[] BuildPortRequest(int port)

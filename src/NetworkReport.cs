@@ -14,29 +14,24 @@ namespace AddressFiltering
 {
 	internal static class NetworkReport
 	{
-		private static Func<int, string> processNameResolver;
-
-		private static Func<int, string> pidFormatter;
-
-		private static Func<string, bool> markerCheck;
-
 		public static string DescribeSocketError(SocketException exception, string protocol, IPAddress address, int port)
 		{
-			string obj = ((exception.SocketErrorCode != SocketError.AccessDenied) ? ((exception.SocketErrorCode != SocketError.AddressAlreadyInUse) ? ((exception.SocketErrorCode != SocketError.AddressNotAvailable) ? StringTable.GetText380() : StringTable.GetText381()) : StringTable.GetText382()) : StringTable.GetText383());
-			object[] obj2 = new object[12];
-			obj2[0] = StringTable.GetText384();
-			obj2[1] = protocol;
-			obj2[2] = StringTable.GetText385();
-			obj2[3] = address;
-			obj2[4] = StringTable.GetString369();
-			obj2[5] = port;
-			obj2[6] = StringTable.GetText386();
-			obj2[7] = exception.NativeErrorCode;
-			obj2[8] = StringTable.GetText387();
-			obj2[9] = exception.SocketErrorCode;
-			obj2[10] = StringTable.GetText388();
-			obj2[11] = obj;
-			return string.Concat(obj2);
+			string reason = ((exception.SocketErrorCode != SocketError.AccessDenied) ? ((exception.SocketErrorCode != SocketError.AddressAlreadyInUse) ? ((exception.SocketErrorCode != SocketError.AddressNotAvailable) ? StringTable.GetText380() : StringTable.GetText381()) : StringTable.GetText382()) : StringTable.GetText383());
+			return string.Concat(new object[]
+			{
+				StringTable.GetText384(),
+				protocol,
+				StringTable.GetText385(),
+				address,
+				StringTable.GetString369(),
+				port,
+				StringTable.GetText386(),
+				exception.NativeErrorCode,
+				StringTable.GetText387(),
+				exception.SocketErrorCode,
+				StringTable.GetText388(),
+				reason
+			});
 		}
 
 		private static string RunSystemTool(string fileName, string arguments)
@@ -82,32 +77,31 @@ namespace AddressFiltering
 
 		public static List<string> ParseNetstatLines(string netstatOutput, Func<int, string> resolveProcessName)
 		{
-			List<string> list = new List<string>();
+			List<string> lines = new List<string>();
 			char[] separator = new char[2] { '\r', '\n' };
-			string[] array = netstatOutput.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string text in array)
+			foreach (string line in netstatOutput.Split(separator, StringSplitOptions.RemoveEmptyEntries))
 			{
-				string[] array2 = Regex.Split(text.Trim(), StringTable.GetText390());
+				string[] fields = Regex.Split(line.Trim(), StringTable.GetText390());
 				// Lines with fewer than four fields, or with another protocol, are skipped. The
 				// last field is taken as the process id.
-				if (array2.Length < 4)
+				if (fields.Length < 4)
 				{
 					continue;
 				}
-				if (array2[0] != StringTable.GetString365() && array2[0] != StringTable.GetString366())
+				if (fields[0] != StringTable.GetString365() && fields[0] != StringTable.GetString366())
 				{
 					continue;
 				}
-				Match match = Regex.Match(array2[1], StringTable.GetText391());
-				if (!match.Success || !int.TryParse(match.Groups[StringTable.GetText392()].Value, out var result))
+				Match match = Regex.Match(fields[1], StringTable.GetText391());
+				if (!match.Success || !int.TryParse(match.Groups[StringTable.GetText392()].Value, out var port))
 				{
 					continue;
 				}
 				// Only ports 6801, 6811 and 2222 are reported.
-				switch (result)
+				switch (port)
 				{
 				default:
-					if (result != 2222)
+					if (port != 2222)
 					{
 						continue;
 					}
@@ -116,41 +110,41 @@ namespace AddressFiltering
 				case 6811:
 					break;
 				}
-				if (!int.TryParse(array2[array2.Length - 1], out var result2))
+				if (!int.TryParse(fields[fields.Length - 1], out var processId))
 				{
 					continue;
 				}
 				// The first protocol also needs a fifth field and one of two state values in the
 				// third field. The second protocol has no such field.
-				if (array2[0] == StringTable.GetString365() && !(array2.Length >= 5 && (array2[2] == StringTable.GetText393() || array2[2] == StringTable.GetText394())))
+				if (fields[0] == StringTable.GetString365() && !(fields.Length >= 5 && (fields[2] == StringTable.GetText393() || fields[2] == StringTable.GetText394())))
 				{
 					continue;
 				}
-				string text2;
+				string processName;
 				try
 				{
 					// The resolver may throw, for example when the process has already exited.
 					// That line then gets fallback text instead of stopping the parse.
-					text2 = resolveProcessName(result2);
+					processName = resolveProcessName(processId);
 				}
 				catch
 				{
-					text2 = StringTable.GetText395();
+					processName = StringTable.GetText395();
 				}
-				List<string> obj = list;
-				object[] obj2 = new object[8];
-				obj2[0] = array2[0];
-				obj2[1] = StringTable.GetString360();
-				obj2[2] = array2[1];
-				obj2[3] = StringTable.GetText396();
-				obj2[4] = text2;
-				obj2[5] = StringTable.GetText397();
-				obj2[6] = result2;
-				obj2[7] = StringTable.GetText398();
-				obj.Add(string.Concat(obj2));
+				lines.Add(string.Concat(new object[]
+				{
+					fields[0],
+					StringTable.GetString360(),
+					fields[1],
+					StringTable.GetText396(),
+					processName,
+					StringTable.GetText397(),
+					processId,
+					StringTable.GetText398()
+				}));
 			}
 			// Identical lines are reported only once. Empty input gives an empty list.
-			return list.Distinct().ToList();
+			return lines.Distinct().ToList();
 		}
 
 		public static string BuildReport()
@@ -159,14 +153,10 @@ namespace AddressFiltering
 			try
 			{
 				string netstatOutput = RunSystemTool(StringTable.GetText400(), StringTable.GetText401());
-				if (processNameResolver == null)
+				List<string> lines = ParseNetstatLines(netstatOutput, GetProcessName);
+				if (lines.Count > 0)
 				{
-					processNameResolver = GetProcessName;
-				}
-				List<string> list = ParseNetstatLines(netstatOutput, processNameResolver);
-				if (list.Count > 0)
-				{
-					foreach (string item in list)
+					foreach (string item in lines)
 					{
 						stringBuilder.AppendLine(item);
 					}
@@ -175,40 +165,39 @@ namespace AddressFiltering
 				{
 					stringBuilder.AppendLine(StringTable.GetText402());
 				}
-				string[] array = new string[2]
+				string[] protocols = new string[2]
 				{
 					StringTable.GetText403(),
 					StringTable.GetText404()
 				};
-				foreach (string text in array)
+				foreach (string protocol in protocols)
 				{
-					string rangeOutput = RunSystemTool(StringTable.GetText405(), StringTable.GetText406() + text);
+					string rangeOutput = RunSystemTool(StringTable.GetText405(), StringTable.GetText406() + protocol);
 					char[] separator = new char[2] { '\r', '\n' };
-					string[] array2 = rangeOutput.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-					foreach (string text2 in array2)
+					foreach (string line in rangeOutput.Split(separator, StringSplitOptions.RemoveEmptyEntries))
 					{
-						Match match = Regex.Match(text2, StringTable.GetText407());
-						if (!match.Success || !int.TryParse(match.Groups[StringTable.GetText408()].Value, out var result) || !int.TryParse(match.Groups[StringTable.GetText409()].Value, out var result2))
+						Match match = Regex.Match(line, StringTable.GetText407());
+						if (!match.Success || !int.TryParse(match.Groups[StringTable.GetText408()].Value, out var rangeStart) || !int.TryParse(match.Groups[StringTable.GetText409()].Value, out var rangeEnd))
 						{
 							continue;
 						}
-						int[] array3 = new int[3] { 6801, 6811, 2222 };
-						foreach (int num in array3)
+						int[] relayPorts = new int[3] { 6801, 6811, 2222 };
+						foreach (int port in relayPorts)
 						{
 							// Both range ends are inclusive.
-							if (num >= result && num <= result2)
+							if (port >= rangeStart && port <= rangeEnd)
 							{
-								StringBuilder stringBuilder2 = stringBuilder;
-								object[] obj = new object[8];
-								obj[0] = text.ToUpperInvariant();
-								obj[1] = StringTable.GetText410();
-								obj[2] = num;
-								obj[3] = StringTable.GetText411();
-								obj[4] = result;
-								obj[5] = StringTable.GetString260();
-								obj[6] = result2;
-								obj[7] = StringTable.GetText412();
-								stringBuilder2.AppendLine(string.Concat(obj));
+								stringBuilder.AppendLine(string.Concat(new object[]
+								{
+									protocol.ToUpperInvariant(),
+									StringTable.GetText410(),
+									port,
+									StringTable.GetText411(),
+									rangeStart,
+									StringTable.GetString260(),
+									rangeEnd,
+									StringTable.GetText412()
+								}));
 							}
 						}
 					}
@@ -224,23 +213,15 @@ namespace AddressFiltering
 		public static void ValidateEnvironment()
 		{
 			string sample = StringTable.GetText414();
-			if (pidFormatter == null)
-			{
-				pidFormatter = FormatPid;
-			}
 			// The built-in sample is parsed with FormatPid, so no real process is looked up. It
 			// must give exactly three lines, and none may contain either marker.
-			List<string> list = ParseNetstatLines(sample, pidFormatter);
-			if (markerCheck == null)
-			{
-				markerCheck = ContainsMarker;
-			}
-			if (list.Count != 3 || list.Any(markerCheck))
+			List<string> lines = ParseNetstatLines(sample, FormatPid);
+			if (lines.Count != 3 || lines.Any(ContainsMarker))
 			{
 				throw new Exception(StringTable.GetText415());
 			}
-			// Error 10013 is SocketError.AccessDenied, so it must produce the access-denied text.
-			if (!DescribeSocketError(new SocketException(10013), StringTable.GetString366(), IPAddress.Loopback, 6811).Contains(StringTable.GetText416()))
+			// An access-denied error must produce the access-denied text.
+			if (!DescribeSocketError(new SocketException((int)SocketError.AccessDenied), StringTable.GetString366(), IPAddress.Loopback, 6811).Contains(StringTable.GetText416()))
 			{
 				throw new Exception(StringTable.GetText417());
 			}
