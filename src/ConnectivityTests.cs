@@ -178,10 +178,10 @@ namespace AddressFiltering {
                         await WithTimeout(signal.Task);
                         var listenPort = relay.LocalTcpPort();
                         // This value is reused as the second relay's UDP listen port.
-                        var targetPort = relay.LocalUdpPort();
+                        var udpListenPort = relay.LocalUdpPort();
                         // The relay is disposed while a relayed connection is still open. The
                         // client may then see a clean end of stream or a reset, and all three
-                        // outcomes at 157-161 are accepted.
+                        // outcomes below are accepted.
                         relay.Dispose();
                         try {
                             var data = await WithTimeout(ReadAllAsync(client));
@@ -191,7 +191,7 @@ namespace AddressFiltering {
                         }
                         // Rebinds the exact ports of the disposed relay while the accepted
                         // connection is still alive. This fails if disposal left a listener bound.
-                        using (var secondRelay = RelayListener.StartRelay(Local, Local, Local, listenPort, targetPort, port, 9, a => true, s => { }, default(ViewMode))) {
+                        using (var secondRelay = RelayListener.StartRelay(Local, Local, Local, listenPort, udpListenPort, port, 9, a => true, s => { }, default(ViewMode))) {
                             Check(secondRelay.LocalTcpPort() == listenPort, StringTable.GetText717());
                         }
                     }

@@ -10,11 +10,11 @@ namespace AddressFiltering{
 internal static class Program{
 [STAThread]
 static int Main(String[] args){
-CultureInfo gstLocal = CultureInfo.GetCultureInfo(StringTable.GetString0());
-Thread.CurrentThread.CurrentCulture = gstLocal;
-Thread.CurrentThread.CurrentUICulture = gstLocal;
-CultureInfo.DefaultThreadCurrentCulture = gstLocal;
-CultureInfo.DefaultThreadCurrentUICulture = gstLocal;
+CultureInfo culture = CultureInfo.GetCultureInfo(StringTable.GetString0());
+Thread.CurrentThread.CurrentCulture = culture;
+Thread.CurrentThread.CurrentUICulture = culture;
+CultureInfo.DefaultThreadCurrentCulture = culture;
+CultureInfo.DefaultThreadCurrentUICulture = culture;
 // These branches return before the try, so their exceptions get no message box and they never
 // relaunch.
 if(args.Contains(StringTable.GetString1())){return ScreenshotForm.ig();}
@@ -29,24 +29,24 @@ Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
 Application.EnableVisualStyles();
 // Must run before any window is created, which is why the form is built only after it.
 Application.SetCompatibleTextRenderingDefault(false);
-ScreenshotForm formLocal = new ScreenshotForm();
+ScreenshotForm form = new ScreenshotForm();
 if(args.Contains(StringTable.GetString6())){
-formLocal.Show();
-File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.GetString7()), DpiManifest.DescribeDpi(formLocal));
-for(int intLocal = 0; intLocal < 6; ++intLocal){
-formLocal.hs(intLocal);
+form.Show();
+File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.GetString7()), DpiManifest.DescribeDpi(form));
+for(int state = 0; state < 6; ++state){
+form.hs(state);
 // Lets the new state paint before the capture.
 Application.DoEvents();
-using(Bitmap bmpLocal = new Bitmap(formLocal.Width, formLocal.Height)){
-formLocal.DrawToBitmap(bmpLocal, new Rectangle(Point.Empty, formLocal.Size));
+using(Bitmap bitmap = new Bitmap(form.Width, form.Height)){
+form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
 // First picture has its own name; later ones are numbered 2 to 6.
-bmpLocal.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, intLocal == 0 ? StringTable.GetString10() : StringTable.GetString8() + (intLocal + 1) + StringTable.GetString9()));}}
-formLocal.jd();
-formLocal.jh();
-formLocal.Close();
+bitmap.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, state == 0 ? StringTable.GetString10() : StringTable.GetString8() + (state + 1) + StringTable.GetString9()));}}
+form.jd();
+form.jh();
+form.Close();
 return 0;}
-Application.Run(formLocal);
+Application.Run(form);
 return 0;}
-catch(Exception exLocal){
-MessageBox.Show(StringTable.GetString11() + exLocal.Message, StringTable.GetString12(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
+catch(Exception error){
+MessageBox.Show(StringTable.GetString11() + error.Message, StringTable.GetString12(), MessageBoxButtons.OK, MessageBoxIcon.Hand);
 return 1;}}}}
